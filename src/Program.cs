@@ -234,6 +234,7 @@ namespace MHWTransmog
                     "\t[0] Gender [1] Head [2] Body [3] Arms [4] Waist [5] Legs [6] All [7] Save Set [8] Manage Saved Sets [9] Select different character slot\r\n");
 
                 var str = Console.ReadLine();
+                var quit = str != null && (str.ToLowerInvariant().Equals("q") || str.ToLowerInvariant().Equals("quit"));
 
                 if (int.TryParse(str, out int num))
                 {
@@ -295,7 +296,7 @@ namespace MHWTransmog
                             break;
                     }
                 }
-                else
+                else if (!quit)
                 {
                     Console.WriteLine("Input value MUST be a number.");
                     Thread.Sleep(2000);
@@ -303,7 +304,7 @@ namespace MHWTransmog
                     continue;
                 }
 
-                if (str != null && (str.ToLowerInvariant().Equals("q") || str.ToLowerInvariant().Equals("quit")))
+                if (quit)
                     _isRunning = false;
 
                 // Each result stays on screen for two seconds before the menu is redrawn.

@@ -55,7 +55,7 @@ namespace MHWTransmog.Scanner
                 }
             }
 
-            Console.WriteLine("No possible values found.");
+            if (ptrs.Count == 0) Console.WriteLine("No possible values found.");
             return ptrs.Count != 0;
         }
 
