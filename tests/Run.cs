@@ -35,7 +35,9 @@ namespace Transmog.Tests
         /// <param name="steamPath">Whether the Steam stand-in's SteamPath is in the registry.</param>
         public Run(string input, string args = "", string? steamId = "4242", bool steamPath = true, string? sets = null)
         {
-            var temp = Directory.CreateTempSubdirectory("transmog-").FullName;
+            // Tests run one after another, so each run replaces the folder of the one before.
+            var temp = Path.Combine(Path.GetTempPath(), "transmog-tests");
+            if (Directory.Exists(temp)) Directory.Delete(temp, true);
             var home = Path.Combine(temp, "home");
             App = Path.Combine(temp, "app");
             Directory.CreateDirectory(home);
