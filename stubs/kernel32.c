@@ -98,7 +98,7 @@ int VirtualQueryEx(void *handle, void *address, struct memory_basic_information 
         if (sscanf(line, "%" SCNx64 "-%" SCNx64 " %4s", &start, &end, perms) != 3 || start >= TOP) continue;
         if (a < start)
         {
-            // The first mapping above the address ends the gap that holds it.
+            /* The first mapping above the address ends the gap that holds it. */
             if (start < gap_end) gap_end = start;
             continue;
         }
