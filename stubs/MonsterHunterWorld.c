@@ -59,7 +59,7 @@ int main(int argc, char **argv)
     size_t base_offset = 0x61000 + 0x68C, length = base_offset + 3 * SLOT_LENGTH;
     unsigned char *block = mmap((void *) 0x200000000000, length, PROT_READ | PROT_WRITE,
         MAP_PRIVATE | MAP_ANONYMOUS, -1, 0);
-    unsigned char last[3][21];
+    unsigned char last[3][21], *bases[3];
     int slot;
 
     if (block == MAP_FAILED)
@@ -71,7 +71,7 @@ int main(int argc, char **argv)
 
     for (slot = 0; slot < 3; slot++)
     {
-        unsigned char *base = block + base_offset + slot * SLOT_LENGTH;
+        unsigned char *base = bases[slot] = block + base_offset + slot * SLOT_LENGTH;
         memcpy(base, start_values[slot], sizeof start_values[slot]);
         memcpy(base + SIGNATURE_OFFSET, signature, sizeof signature);
         base[-GENDER_OFFSET] = start_genders[slot];
@@ -83,9 +83,8 @@ int main(int argc, char **argv)
         unsigned char now[3][21];
         for (slot = 0; slot < 3; slot++)
         {
-            unsigned char *base = block + base_offset + slot * SLOT_LENGTH;
-            memcpy(now[slot], base, 20);
-            now[slot][20] = base[-GENDER_OFFSET];
+            memcpy(now[slot], bases[slot], 20);
+            now[slot][20] = bases[slot][-GENDER_OFFSET];
         }
         if (memcmp(now, last, sizeof now) != 0)
         {
