@@ -4,7 +4,7 @@
  * there. All methods share static state: the process, the base pointer, the selected slot and a
  * 0x18-byte cache of that slot's five armour values. CharacterSelection must run before any write
  * so that the cache and gender match the chosen slot. Each armour write first copies the save file
- * into the backups folder when the Steam profile folder is known. Named sets round-trip through
+ * into the backups folder when the Steam profile folder holds it. Named sets round-trip through
  * ItemSets.json, which ManageSavedSets reloads on every pass.
  */
 using System;
@@ -383,13 +383,14 @@ namespace MHWTransmog
         }
 
         /// <summary>
-        /// Backs up the save file when the profile folder is known, then writes one 4-byte armour
+        /// Backs up the save file when the profile folder holds it, then writes one 4-byte armour
         /// value at byte offset slot * 4 of the selected slot, or all five when slot is 5 or more.
         /// It re-reads the cache afterwards so the menu shows what is now in memory.
         /// </summary>
         private static void WriteLayeredArmor(int slot, uint armorChoice)
         {
-            if (string.IsNullOrEmpty(_steamGameDirectory) || _steamId == 0)
+            if (string.IsNullOrEmpty(_steamGameDirectory) || _steamId == 0
+                || !File.Exists(Path.Combine(_steamGameDirectory, "remote", "SAVEDATA1000")))
             {
                 Console.WriteLine("Unable to find profile data. Save backups will not be created automatically");
             }
@@ -401,9 +402,9 @@ namespace MHWTransmog
                 //save backup
                 var backupFilePath =
                     Path.Combine(BackupDirectory, $"backup-{DateTime.UtcNow.Ticks}");
-                // The tick-based name is new on every call, so each armour write adds another
-                // backup file; LoadSet's five calls make five.
-                File.Copy(saveDataDirectory, backupFilePath);
+                // Calls within one tick share a name and overwrite that copy of the unchanged save
+                // file, so LoadSet's five calls make one to five backups.
+                File.Copy(saveDataDirectory, backupFilePath, true);
                 if (_enableDebug) Console.WriteLine("File Backed backed up from: " + saveDataDirectory + " to " + backupFilePath);
             }
 
@@ -628,7 +629,7 @@ namespace MHWTransmog
 
         /// <summary>
         /// Applies the chosen set through five WriteLayeredArmor calls, so each value is clamped at
-        /// 255 and each call makes its own save backup before writing.
+        /// 255 and each call backs up the save file before writing.
         /// </summary>
         private static void LoadSet()
         {

@@ -38,7 +38,7 @@ struct memory_basic_information
     uint32_t alignment2;
 };
 
-/* The highest user address, as on Windows: nothing at or above it is mapped. */
+/* The top of x86-64 Linux user space: nothing at or above it is mapped, and a query there fails. */
 #define TOP 0x7FFFFFFFF000ULL
 #define PAGE 0x1000ULL
 #define MEM_COMMIT 0x1000

@@ -116,10 +116,16 @@ namespace Transmog.Tests
         }
 
         [Fact]
-        public void WithoutSteamModuleWritesGoOnWithoutBackup()
+        public void WithoutSteamModuleOrSaveFileWritesGoOnWithoutBackup()
         {
             var run = new Run("1\n1\n7\nq\n", steamId: null);
             Assert.DoesNotContain("Steam UserData Id", run.Output);
+            Assert.Contains("Unable to find profile data. Save backups will not be created automatically", run.Output);
+            Assert.Contains("slot 1: 7 2 3 4 5 gender 0\n", run.Game);
+            Assert.Empty(run.Backups);
+
+            run = new Run("1\n1\n7\nq\n", save: false);
+            Assert.True(run.Exited);
             Assert.Contains("Unable to find profile data. Save backups will not be created automatically", run.Output);
             Assert.Contains("slot 1: 7 2 3 4 5 gender 0\n", run.Game);
             Assert.Empty(run.Backups);

@@ -33,7 +33,8 @@ namespace Transmog.Tests
 
         /// <param name="steamId">The id the game stand-in maps steam_api64.dll with; null maps none.</param>
         /// <param name="steamPath">Whether the Steam stand-in's SteamPath is in the registry.</param>
-        public Run(string input, string args = "", string? steamId = "4242", bool steamPath = true, string? sets = null)
+        /// <param name="save">Whether the Steam stand-in's save file stays for the program to back up.</param>
+        public Run(string input, string args = "", string? steamId = "4242", bool steamPath = true, string? sets = null, bool save = true)
         {
             // Tests run one after another, so each run replaces the folder of the one before.
             var temp = Path.Combine(Path.GetTempPath(), "transmog-tests");
@@ -50,6 +51,7 @@ namespace Transmog.Tests
                 File.WriteAllText(Path.Combine(App, "sets/ItemSets.json"), sets);
             }
             if (steamPath) Start(Path.Combine(Stubs, "steam"), steamId ?? "4242", home).WaitForExit();
+            if (!save) File.Delete(Path.Combine(Stubs, $"bin/steam/userdata/{steamId}/582010/remote/SAVEDATA1000"));
 
             using var game = Start(Path.Combine(Stubs, "bin/MonsterHunterWorld"), steamId ?? "", home);
             var gameOutput = game.StandardOutput.ReadToEndAsync();
