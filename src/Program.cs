@@ -389,16 +389,15 @@ namespace MHWTransmog
         /// </summary>
         private static void WriteLayeredArmor(int slot, uint armorChoice)
         {
-            if (string.IsNullOrEmpty(_steamGameDirectory) || _steamId == 0
-                || !File.Exists(Path.Combine(_steamGameDirectory, "remote", "SAVEDATA1000")))
+            // SAVEDATA1000 under the profile's remote folder is copied as a single file.
+            var saveDataDirectory = string.IsNullOrEmpty(_steamGameDirectory)
+                ? null : Path.Combine(_steamGameDirectory, "remote", "SAVEDATA1000");
+            if (string.IsNullOrEmpty(_steamGameDirectory) || _steamId == 0 || !File.Exists(saveDataDirectory))
             {
                 Console.WriteLine("Unable to find profile data. Save backups will not be created automatically");
             }
             else
             {
-                // SAVEDATA1000 under the profile's remote folder is copied as a single file.
-                var saveDataDirectory = Path.Combine(_steamGameDirectory, "remote", "SAVEDATA1000");
-
                 //save backup
                 var backupFilePath =
                     Path.Combine(BackupDirectory, $"backup-{DateTime.UtcNow.Ticks}");
