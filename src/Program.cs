@@ -113,18 +113,18 @@ namespace MHWTransmog
             // searches the process again.
             while (!_foundProcess)
             {
-                if (Imports.OpenProcess("MonsterHunterWorld", out var tmphandle))
+                if (Imports.OpenProcess("MonsterHunterWorld", out var process))
                 {
-                    _process = tmphandle;
+                    _process = process;
 
                     // If steam_api64.dll is not loaded or the read fails, _steamId stays 0 and
                     // armour writes skip the save backup.
-                    foreach (ProcessModule m in tmphandle.Modules)
+                    foreach (ProcessModule m in process.Modules)
                     {
                         if (!m.ModuleName.Equals("steam_api64.dll")) continue;
                         {
                             var buffer = new byte[4];
-                            if (!Imports.ReadProcessMemory(tmphandle.Handle, m.BaseAddress + SteamIdOffset, buffer, 4, out _))
+                            if (!Imports.ReadProcessMemory(process.Handle, m.BaseAddress + SteamIdOffset, buffer, 4, out _))
                             {
                                 Console.WriteLine("Failed to retrieve steam data.");
                             }
@@ -142,7 +142,7 @@ namespace MHWTransmog
                     // path takes only the first match whose address ends in 0x6A8.
                     if (_enableDebug)
                     {
-                        if (!PlayerDataScanner.FindAddress(tmphandle, out List<IntPtr> ptrs))
+                        if (!PlayerDataScanner.FindAddress(process, out List<IntPtr> ptrs))
                         {
                             Console.WriteLine("Error retrieving player data!\r\nPress enter to try again.");
 
@@ -169,7 +169,7 @@ namespace MHWTransmog
                     else
                     {
                         // A failed scan loops back without a message and repeats the search.
-                        if (!PlayerDataScanner.FindAddress(tmphandle, out IntPtr ptr))
+                        if (!PlayerDataScanner.FindAddress(process, out IntPtr ptr))
                         {
                             continue;
                         }
@@ -199,14 +199,14 @@ namespace MHWTransmog
 
             // The Steam install path comes from the current user's registry; without it Main
             // returns before any menu is shown.
-            var hkcu = (string) Registry.GetValue("HKEY_CURRENT_USER\\Software\\Valve\\Steam", "SteamPath", "");
-            if (string.IsNullOrEmpty(hkcu)) return;
+            var steamPath = (string) Registry.GetValue("HKEY_CURRENT_USER\\Software\\Valve\\Steam", "SteamPath", "");
+            if (string.IsNullOrEmpty(steamPath)) return;
 
             // The profile folder is built only when a user id was read, as
             // SteamPath/userdata/<id>/582010; otherwise armour writes skip the backup.
             if (_steamId != 0)
             {
-                _steamGameDirectory = Path.Combine(hkcu, "userdata", _steamId.ToString(), "582010");
+                _steamGameDirectory = Path.Combine(steamPath, "userdata", _steamId.ToString(), "582010");
                 if (_enableDebug) Console.WriteLine("Steam Game Data Directory: " + _steamGameDirectory);
             }
 
