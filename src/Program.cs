@@ -72,10 +72,7 @@ namespace MHWTransmog
 
         private static readonly string SetDirectory = Path.Combine(StartupDirectory, "sets");
         private static readonly string BackupDirectory = Path.Combine(StartupDirectory, "backups");
-        /// <summary>
-        /// Despite its name, this holds the full path of the JSON file, not a folder.
-        /// </summary>
-        private static readonly string ItemSetDirectory = Path.Combine(SetDirectory, "ItemSets.json");
+        private static readonly string ItemSetFilePath = Path.Combine(SetDirectory, "ItemSets.json");
 
         private static ItemSets _itemSets = new ItemSets();
 
@@ -96,7 +93,7 @@ namespace MHWTransmog
             if (!Directory.Exists(SetDirectory)) Directory.CreateDirectory(SetDirectory);
             if (!Directory.Exists(BackupDirectory)) Directory.CreateDirectory(BackupDirectory);
             // An existing file replaces the empty default; without one the set list starts empty.
-            if (File.Exists(ItemSetDirectory)) _itemSets = JsonConvert.DeserializeObject<ItemSets>(File.ReadAllText(ItemSetDirectory));
+            if (File.Exists(ItemSetFilePath)) _itemSets = JsonConvert.DeserializeObject<ItemSets>(File.ReadAllText(ItemSetFilePath));
 
             // Only the first argument is checked, and only the exact text -debug turns on debug
             // output and the multi-pointer scan.
@@ -390,9 +387,9 @@ namespace MHWTransmog
         private static void WriteLayeredArmor(int slot, uint armorChoice)
         {
             // SAVEDATA1000 under the profile's remote folder is copied as a single file.
-            var saveDataDirectory = string.IsNullOrEmpty(_steamGameDirectory)
+            var saveDataFilePath = string.IsNullOrEmpty(_steamGameDirectory)
                 ? null : Path.Combine(_steamGameDirectory, "remote", "SAVEDATA1000");
-            if (string.IsNullOrEmpty(_steamGameDirectory) || _steamId == 0 || !File.Exists(saveDataDirectory))
+            if (string.IsNullOrEmpty(_steamGameDirectory) || _steamId == 0 || !File.Exists(saveDataFilePath))
             {
                 Console.WriteLine("Unable to find profile data. Save backups will not be created automatically");
             }
@@ -403,8 +400,8 @@ namespace MHWTransmog
                     Path.Combine(BackupDirectory, $"backup-{DateTime.UtcNow.Ticks}");
                 // Calls within one tick share a name and overwrite that copy of the unchanged save
                 // file, so LoadSet's five calls make one to five backups.
-                File.Copy(saveDataDirectory, backupFilePath, true);
-                if (_enableDebug) Console.WriteLine("File Backed backed up from: " + saveDataDirectory + " to " + backupFilePath);
+                File.Copy(saveDataFilePath, backupFilePath, true);
+                if (_enableDebug) Console.WriteLine("File Backed backed up from: " + saveDataFilePath + " to " + backupFilePath);
             }
 
             // Any value of 255 or more becomes uint.MaxValue, written as four 0xFF bytes; 254 is
@@ -448,8 +445,8 @@ namespace MHWTransmog
             {
                 Console.Clear();
                 //reload file
-                if (File.Exists(ItemSetDirectory)) 
-                    _itemSets = JsonConvert.DeserializeObject<ItemSets>(File.ReadAllText(ItemSetDirectory));
+                if (File.Exists(ItemSetFilePath)) 
+                    _itemSets = JsonConvert.DeserializeObject<ItemSets>(File.ReadAllText(ItemSetFilePath));
 
                 if (_itemSets.Sets.Count == 0)
                     Console.WriteLine("No available sets.");
@@ -517,9 +514,9 @@ namespace MHWTransmog
         {
             Console.Write("Please enter your desired name for this item set: ");
             var name = Console.ReadLine();
-            foreach (var t in _itemSets.Sets)
+            foreach (var itemSet in _itemSets.Sets)
             {
-                if (!t.SetName.Equals(name)) continue;
+                if (!itemSet.SetName.Equals(name)) continue;
                 Console.WriteLine("An item set with this name already exists.");
                 SaveCurrentSet();
                 return;
@@ -536,7 +533,7 @@ namespace MHWTransmog
                 Legs = BitConverter.ToUInt32(CharDataBuffer, 16),
                 SetName = name
             });
-            File.WriteAllText(ItemSetDirectory, JsonConvert.SerializeObject(_itemSets));
+            File.WriteAllText(ItemSetFilePath, JsonConvert.SerializeObject(_itemSets));
             Console.WriteLine("Saved.");
         }
 
@@ -572,7 +569,7 @@ namespace MHWTransmog
                     }
                     // num-1 turns the 1-based choice into the list index.
                     _itemSets.Sets.Remove(_itemSets.Sets[num-1]);
-                    File.WriteAllText(ItemSetDirectory, JsonConvert.SerializeObject(_itemSets));
+                    File.WriteAllText(ItemSetFilePath, JsonConvert.SerializeObject(_itemSets));
                     Thread.Sleep(2000);
                     return;
                 }
@@ -616,7 +613,7 @@ namespace MHWTransmog
                     var name = Console.ReadLine();
 
                     _itemSets.Sets[num-1].SetName = name;
-                    File.WriteAllText(ItemSetDirectory, JsonConvert.SerializeObject(_itemSets));
+                    File.WriteAllText(ItemSetFilePath, JsonConvert.SerializeObject(_itemSets));
                     Thread.Sleep(2000);
                     return;
                 }
