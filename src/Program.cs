@@ -119,17 +119,15 @@ namespace MHWTransmog
                     foreach (ProcessModule m in process.Modules)
                     {
                         if (!m.ModuleName.Equals("steam_api64.dll")) continue;
+                        var buffer = new byte[4];
+                        if (!Imports.ReadProcessMemory(process.Handle, m.BaseAddress + SteamIdOffset, buffer, 4, out _))
                         {
-                            var buffer = new byte[4];
-                            if (!Imports.ReadProcessMemory(process.Handle, m.BaseAddress + SteamIdOffset, buffer, 4, out _))
-                            {
-                                Console.WriteLine("Failed to retrieve steam data.");
-                            }
-                            else
-                            {
-                                _steamId = BitConverter.ToInt32(buffer, 0);
-                                Console.WriteLine($"Steam UserData Id: {_steamId}");
-                            }
+                            Console.WriteLine("Failed to retrieve steam data.");
+                        }
+                        else
+                        {
+                            _steamId = BitConverter.ToInt32(buffer, 0);
+                            Console.WriteLine($"Steam UserData Id: {_steamId}");
                         }
                     }
 
